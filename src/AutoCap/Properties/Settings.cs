@@ -1,0 +1,20 @@
+namespace NORMETO.AutoCap.Properties {
+  using System.Configuration;
+
+
+  [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+  [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "10.0.0.0")]
+  internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
+
+    /// <summary>
+    /// A single synchronized instance is shared, so settings can be read from any thread.
+    /// </summary>
+    private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+
+    public static Settings Default {
+      get {
+        return defaultInstance;
+      }
+    }
+  }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace NORMETO.IO
+{
+	[SuppressMessage("Microsoft.Design", "CA1034:NestedTypesShouldNotBeVisible")]
+	public sealed class ReceivedDataEventArgs : EventArgs
+	{
+		/// <summary>
+		/// Set only within this assembly; handlers receive it as read-only.
+		/// </summary>
+		public string Data
+		{
+			get;
+			internal set;
+		}
+	}
+}
