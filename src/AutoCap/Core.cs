@@ -99,7 +99,7 @@ namespace NORMETO.AutoCap {
             throw new ApplicationException("Invalid serial device: " + Config.MotorControlPort);
           }
           m_Motor = new RS232Motor(Config.MotorControlPort) {
-            WireConfig = Config.MotorRelayRolesReversed ? RS232Motor.WireConfigOptions.RoleReversal : RS232Motor.WireConfigOptions.Normal
+            WireConfig = Config.MotorRelayRolesReversed ? RS232Motor.WireConfigOptions.RtsPowerDtrPolarity : RS232Motor.WireConfigOptions.DtrPowerRtsPolarity
           };
           break;
         case MotorTypes.RS232Bridge:

@@ -53,6 +53,7 @@ namespace NORMETO.AutoCap
 
         public void Open() {
             if (IsClosed) {
+                IsClosed = false;
                 StartRx();
             }
         }
@@ -153,9 +154,8 @@ namespace NORMETO.AutoCap
             // only once complete.
             int msgEnd = m_RxBuffer.IndexOf(CRLF);
             while (msgEnd >= 0) {
-                // The +2 keeps the CRLF in the message string, so the last value carries the
-                // trailing "\r\n".
-                string msgString = m_RxBuffer.Substring(0, msgEnd + 2);
+                // The CRLF is dropped from the message string, so the last value ends without it.
+                string msgString = m_RxBuffer.Substring(0, msgEnd);
                 m_RxBuffer = m_RxBuffer.Substring(msgEnd + 2);
                 try
                 {

@@ -41,8 +41,7 @@ namespace NORMETO.AutoCap
         }
 
         /// <summary>
-        /// Speed is reduced to stop or one of two directions; its size is not used. Values between
-        /// 0 and 1 take the reverse branch, like any negative value.
+        /// Speed is reduced to stop or one of two directions; its size is not used.
         /// </summary>
         public bool Move(decimal speed = 0) {
             if (MotorReversed) {
@@ -54,7 +53,7 @@ namespace NORMETO.AutoCap
             }
             // Direction is set before power goes on, so the motor never starts running the
             // previous way.
-            if (speed < 1) {
+            if (speed < 0) {
                 SetDirection(false);
             } else {
                 SetDirection(true);

@@ -30,7 +30,6 @@ namespace NORMETO.AutoCap
 
         /// <summary>
         /// Only the sign of speed counts: 0 stops, negative drives one way, positive the other.
-        /// Values between 0 and 1 count as reverse, e.g. 0.5 takes the same branch as -3.
         /// </summary>
         public bool Move(decimal speed = 0) {
             if (MotorReversed) {
@@ -42,7 +41,7 @@ namespace NORMETO.AutoCap
                 return true;
             }
             // Exactly one line is raised per direction; both raised is never set.
-            if (speed < 1) {
+            if (speed < 0) {
                 SetRelay(0, false);
                 SetRelay(1, true);
             } else {

@@ -1,0 +1,88 @@
+using System;
+using System.Threading;
+using Xunit;
+
+namespace NORMETO.AutoCap.Tests {
+    /// <summary>Core with sensor, motor and radio all simulated, as the program joins them.</summary>
+    public class SimulatorTests {
+        private readonly TestHardware m_Sim = TestHardware.Instance;
+
+        /// <summary>An antenna at 14.2 MHz, 50 kHz wide with SWR 3 at its edges, moved 20 kHz/s.</summary>
+        internal static Core SimCore() {
+            var sim = TestHardware.Instance;
+            sim.AntennaBandwidth = 50000m;
+            sim.AntennaEdgeSWR = 3m;
+            sim.HzPerCycle = 2000m;
+            sim.CarrierPower = 100m;
+            sim.CarrierFrequency = 14200000m;
+            sim.AntennaCenterFrequency = 14200000m;
+            var core = new Core();
+            core.Config.SensorType = SensorTypes.Sim;
+            core.Config.MotorType = MotorTypes.Sim;
+            core.Config.RadioType = RadioTypes.Sim;
+            return core;
+        }
+
+        [Fact]
+        public void AutomaticTuningBringsSwrBelowLowestThresholdAndLearnsDirection() {
+            using (var core = SimCore()) {
+                // The carrier lies below the antenna: the first pulse goes up, the wrong way, and
+                // the direction must reverse.
+                m_Sim.CarrierFrequency = 14160000m;
+                core.Start();
+                Assert.True(Peer.Until(() => core.Data != null && core.Data.SWR > 6m));
+                Assert.True(Peer.Until(() => core.Data.SWR < 1.5m, 30000), "SWR " + core.Data.SWR);
+                Assert.True(m_Sim.AntennaFrequency < 14200000m);
+                // Tuning ended moving down, which learning records as the hint's sign.
+                Assert.True(Peer.Until(() => core.FrequencyHint == -1));
+            }
+        }
+
+        [Fact]
+        public void ManualPulseAndMoveTurnTheMotorAndLowPowerHoldsItStill() {
+            using (var core = SimCore()) {
+                core.Automatic = false;
+                core.Start();
+                Assert.True(Peer.Until(() => core.Data != null));
+                var start = m_Sim.AntennaFrequency;
+                // One second at effort 1 is ten cycles of HzPerCycle.
+                var oneSecond = 1000m / TestHardware.CycleMilliseconds * m_Sim.HzPerCycle;
+
+                core.Pulse(1m, 1m);
+                Thread.Sleep(2000);
+                Assert.InRange(m_Sim.AntennaFrequency - start, oneSecond * 0.95m, oneSecond * 1.15m);
+                core.Pulse(-1m, 1m);
+                Thread.Sleep(2000);
+                Assert.InRange(m_Sim.AntennaFrequency - start, -oneSecond * 0.15m, oneSecond * 0.15m);
+
+                start = m_Sim.AntennaFrequency;
+                core.Move(0.5m);
+                Thread.Sleep(500);
+                core.Move(0m);
+                Thread.Sleep(300);
+                var moved = m_Sim.AntennaFrequency;
+                Assert.True(moved > start, "the antenna did not move up");
+                Thread.Sleep(500);
+                Assert.Equal(moved, m_Sim.AntennaFrequency);
+
+                // Far off tune but below MinPower: automatic tuning leaves the antenna alone.
+                m_Sim.CarrierPower = core.Config.MinPower - 1m;
+                m_Sim.CarrierFrequency = moved + 60000m;
+                core.Automatic = true;
+                Thread.Sleep(1500);
+                Assert.Equal(moved, m_Sim.AntennaFrequency);
+            }
+        }
+
+        [Fact]
+        public void StartReportsASerialPortThatDoesNotExist() {
+            using (var core = new Core()) {
+                core.Config.SensorType = SensorTypes.LP100A;
+                core.Config.SensorPort = "COM99";
+                var ex = Assert.Throws<ApplicationException>(() => core.Start());
+                Assert.Contains("LP100A", ex.Message);
+                Assert.Contains("COM99", ex.Message);
+            }
+        }
+    }
+}
