@@ -60,7 +60,8 @@ namespace NORMETO.AutoCap {
             var config = this.Core.Config;
             if (this.m_SimulatorControls == null && (config.SensorType == SensorTypes.Sim
                 || config.MotorType == MotorTypes.Sim || config.RadioType == RadioTypes.Sim)) {
-                this.m_SimulatorControls = new SimulatorControls(TestHardware.Instance);
+                // AutoSize: Mono makes this window's client area shorter than its controls.
+                this.m_SimulatorControls = new SimulatorControls(TestHardware.Instance) { AutoSize = true };
                 this.m_SimulatorControls.Show(this);
             }
         }
@@ -180,6 +181,7 @@ namespace NORMETO.AutoCap {
 
         private void InitializeComponent() {
             this.components = new Container();
+            this.ClientSize = new System.Drawing.Size(640, 490);
             this.propertyGrid = new PropertyGrid {
                 Location = new System.Drawing.Point(8, 8), Size = new System.Drawing.Size(330, 450),
                 Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left,
@@ -220,7 +222,6 @@ namespace NORMETO.AutoCap {
                 NewButton("Set hint", 526, 243, this.btnSetHint_Click),
                 this.lblReadout, this.lblStatus,
             });
-            this.ClientSize = new System.Drawing.Size(640, 490);
             this.Name = "MainForm";
         }
 

@@ -9,7 +9,7 @@ namespace NORMETO.AutoCap {
     /// motor runs at effort e it moves the antenna's resonance by e * HzPerCycle every cycle, and
     /// once started the meter reports the carrier's SWR on that antenna every cycle.
     /// </summary>
-    public class TestHardware : ISensor, IMotor, IRadio, IStart {
+    public class TestHardware : ISensor, IMotor, IRadio, IStart, IDisposable {
         /// <summary>Length of one simulation cycle in milliseconds.</summary>
         public const int CycleMilliseconds = 100;
         /// <summary>Highest frequency the antenna can be moved to, in Hz.</summary>
@@ -117,6 +117,11 @@ namespace NORMETO.AutoCap {
                 Name = "TestHardware Simulation Thread"
             };
             this.m_Thread.Start();
+        }
+
+        /// <summary>Core disposes its devices when it stops; the simulation stops with them.</summary>
+        public void Dispose() {
+            this.Stop();
         }
 
         private void Stop() {

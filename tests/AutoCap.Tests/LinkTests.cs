@@ -44,6 +44,9 @@ namespace NORMETO.AutoCap.Tests {
                 peer.Expect("P");
                 peer.Send(Packet(100m, 100m, 0m, 2m));
                 Assert.True(Peer.Until(() => core.Data != null && core.Data.Power == null));
+                core.Stop();
+                // The simulated motor's thread ends with the core, or the program could not exit.
+                Assert.False(TestHardware.Instance.AutoPoll);
             }
         }
 
