@@ -1,7 +1,8 @@
 // Stand-in for the AutoCap V1 board (a device, sensor and motor in one): listens on a TCP port,
 // answers "#ALL;", "#SWR;" and "#VERSION;" with the SWR and power given on the command line, keeps a
 // position per motor output that MOVE, PULSE, STEP, SEEK and RESET change and "#POS=port;" reports,
-// and prints every command it receives.
+// and prints every command it receives but the sensor's polls (ALL, SWR), which come many times a
+// second.
 // Build and run: mcs stubs/AutoCapV1StandIn.cs -out:AutoCapV1StandIn.exe && mono AutoCapV1StandIn.exe 4002 1.8 100
 // (port, SWR, power in W).
 using System;

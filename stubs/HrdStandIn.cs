@@ -14,7 +14,7 @@ static class HrdStandIn {
 
     static void Main(string[] args) {
         s_Frequency = long.Parse(args[0]);
-        var listener = new TcpListener(IPAddress.Loopback, args.Length > 1 ? int.Parse(args[1]) : 7809);
+        var listener = new TcpListener(IPAddress.Loopback, 7809);
         listener.Start();
         Console.WriteLine("HRD stand-in on {0}, frequency {1} Hz; type a new frequency to change it",
             listener.LocalEndpoint, s_Frequency);
