@@ -34,8 +34,7 @@ namespace NORMETO.AutoCap {
 
         public static bool PortExists(string s) {
             foreach (var name in SerialPort.GetPortNames()) {
-                // This is a prefix match, so "COM10" counts as existing when only COM1 is present.
-                if (s.StartsWith(name,
+                if (s.Equals(name,
                     StringComparison.InvariantCultureIgnoreCase))
                 {
                     return true;

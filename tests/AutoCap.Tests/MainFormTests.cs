@@ -75,6 +75,11 @@ namespace NORMETO.AutoCap.Tests {
                 Assert.Contains("Frequency: 14200000", form.lblReadout.Text);
                 Assert.Contains("Hint: -2", form.lblReadout.Text);
 
+                // Start again while running: the tuner restarts and readings come again.
+                form.btnStart_Click(null, EventArgs.Empty);
+                Assert.Equal("Running", form.lblStatus.Text);
+                Assert.True(Peer.Until(() => form.Core.Data != null));
+
                 form.btnStop_Click(null, EventArgs.Empty);
                 Assert.Null(form.m_SimulatorControls);
                 config.SensorType = SensorTypes.LP100A;

@@ -1,4 +1,5 @@
 using System;
+using System.IO.Ports;
 using System.Threading;
 using Xunit;
 
@@ -82,6 +83,12 @@ namespace NORMETO.AutoCap.Tests {
                 var ex = Assert.Throws<ApplicationException>(() => core.Start());
                 Assert.Contains("LP100A", ex.Message);
                 Assert.Contains("COM99", ex.Message);
+
+                // One more digit after a port that exists names a port that doesn't.
+                var ports = SerialPort.GetPortNames();
+                core.Config.SensorPort = (ports.Length > 0 ? ports[0] : "COM1") + "7";
+                ex = Assert.Throws<ApplicationException>(() => core.Start());
+                Assert.Contains(core.Config.SensorPort, ex.Message);
             }
         }
     }
