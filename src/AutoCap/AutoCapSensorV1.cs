@@ -136,6 +136,7 @@ namespace NORMETO.AutoCap {
             for (int i = 0; i != this.m_RxBuffer.Length; i++) {
                 if (this.m_RxBuffer[i] == SOH) {
                     collecting = true;
+                    msg = "";
                     lastHandled = i;
                     continue;
                 }

@@ -32,6 +32,8 @@ namespace NORMETO.AutoCap {
 
     /// <summary>Start the system.</summary>
     public void Start() {
+      // A running algorithm thread holds the old devices, so it ends before they are replaced.
+      Stop();
       // Tear down any devices left from an earlier Start so a restart reopens ports instead of
       // stacking handles; dispose failures are ignored so one broken device cannot block
       // reconfiguration.
@@ -158,8 +160,7 @@ namespace NORMETO.AutoCap {
       }
       m_Data = null;
       m_Quit = false;
-      // Only one algorithm thread runs; a second Start with the thread still alive just swaps
-      // devices and clears state.
+      // Stop above has ended any earlier thread, so the new one starts and caches the new devices.
       if (!object.ReferenceEquals(m_AlgoThread, null)) {
         return;
       }
@@ -177,6 +178,9 @@ namespace NORMETO.AutoCap {
       if (!object.ReferenceEquals(at, null)) {
         at.Join();
         m_AlgoThread = null;
+      }
+      if (!object.ReferenceEquals(m_Sensor, null)) {
+        m_Sensor.SensorData -= SensorDataReceived;
       }
       foreach (var v in new IDisposable[] { m_Motor as IDisposable, m_Sensor as IDisposable, m_Radio as IDisposable }) {
         if (!object.ReferenceEquals(v, null)) {
@@ -407,7 +411,7 @@ namespace NORMETO.AutoCap {
                     // After a search ends, record which turn direction matched which way the
                     // frequency moved; the sign of the update follows the direction of the last
                     // action.
-                    if (currentFreq != 0 && Config.RadioLearningEnabled) {
+                    if (currentFreq != 0 && m_LastTunedFreq != 0 && Config.RadioLearningEnabled) {
                       if (currentFreq > m_LastTunedFreq) {
                         m_FreqHintCounter.Update(m_LastAction >= 0 ? 1 : -1);
                       }
@@ -417,7 +421,11 @@ namespace NORMETO.AutoCap {
                     }
                     m_LastTunedFreq = currentFreq;
                   }
-                  m_LastTunedFreq = currentFreq;
+                  // Only an SWR below all thresholds is tuned; while alarms are counted the
+                  // frequency tuned before stays, for the next search's direction and learning.
+                  if (!foundCurve) {
+                    m_LastTunedFreq = currentFreq;
+                  }
                   m_CurrentAction = 0;
                 }
               }
@@ -431,14 +439,14 @@ namespace NORMETO.AutoCap {
             }
             break;
           case SimpleState.PulseStarted: {
-              m_LastTunedFreq = 0;
               long now = DateTimeOffset.UtcNow.UtcTicks;
               if (m_AutoPulse.IsStep) {
                 // Settle time is ReadDelay plus the pulse length. For steps, for example 50 steps
                 // at effort 0.5 and MaxStepRate 100 gives 50/(0.5*100) = 1 s, so the reading is
                 // taken ReadDelay+1 s after the start. Ticks are 100 ns, hence 10000000 per
-                // second.
-                m_NextRead = now + (long)(Config.ReadDelay * 10000000) + (long)(m_AutoPulse.Size / (Math.Abs(m_AutoPulse.Effort) * (decimal)Config.MaxStepRate) * 10000000);
+                // second. A zero rate moves nothing, so only ReadDelay is waited.
+                decimal rate = Math.Abs(m_AutoPulse.Effort) * (decimal)Config.MaxStepRate;
+                m_NextRead = now + (long)(Config.ReadDelay * 10000000) + (rate == 0 ? 0 : (long)(m_AutoPulse.Size / rate * 10000000));
               }
               else {
                 m_NextRead = now + (long)(Config.ReadDelay * 10000000) + (long)(m_AutoPulse.Size * 10000000);
@@ -511,6 +519,8 @@ namespace NORMETO.AutoCap {
           }
         }
         catch (Exception) {
+          // A failing device call is retried after an idle pause, not at once.
+          Thread.Sleep(IdlePollDelay);
         }
       }
       // Turn off sensor polling and stop the motor on exit so it is not left running.

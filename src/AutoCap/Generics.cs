@@ -83,13 +83,13 @@ namespace NORMETO.AutoCap
                 msgstring += String.Format("{0}={1}", k.Key, k.Value);
             }
             msgstring += CRLF;
-            // Each char is narrowed to one byte, so only single-byte characters survive intact.
-            for (int i = 0; i != m_IoBuffer.Length && i != msgstring.Length; ++i) {
-                m_IoBuffer[i] = (byte)msgstring[i];
+            // Each char is narrowed to one byte, so only single-byte characters survive intact. The
+            // bytes get a buffer of their own, as a receive may be filling m_IoBuffer.
+            var txBuffer = new byte[msgstring.Length];
+            for (int i = 0; i != msgstring.Length; ++i) {
+                txBuffer[i] = (byte)msgstring[i];
             }
-            // The byte count is the string length, so a message longer than the 1024-byte buffer
-            // makes Send read past its end and throw.
-            m_Sock.Send(m_IoBuffer, 0, msgstring.Length, SocketFlags.None);
+            m_Sock.Send(txBuffer, 0, txBuffer.Length, SocketFlags.None);
         }
 
 

@@ -155,9 +155,9 @@ namespace NORMETO.AutoCap {
     private void DataReceived(object sender, ReceivedDataEventArgs e) {
 
       m_RxBuffer += e.Data;
-      // The search starts at index 1 so a buffer already aligned on a header is kept; the earliest
-      // later header found wins and earlier bytes are discarded.
-      for (int n = 1; n != m_RxBuffer.Length; ++n) {
+      // The earliest header found wins and earlier bytes are discarded, so a buffer already aligned
+      // on a header is kept whole.
+      for (int n = 0; n != m_RxBuffer.Length; ++n) {
         if (m_RxBuffer[n] == SOH) {
           // look for sync every time through this loop, until packet arrives
           m_RxBuffer = m_RxBuffer.Substring(n);

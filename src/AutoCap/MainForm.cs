@@ -51,8 +51,6 @@ namespace NORMETO.AutoCap {
 
         internal void btnStart_Click(object sender, EventArgs e) {
             try {
-                // A second Start restarts the tuner; Core's running thread keeps only its first devices.
-                this.Core.Stop();
                 this.Core.Start();
             } catch (ApplicationException ex) {
                 this.Report(ex.Message);

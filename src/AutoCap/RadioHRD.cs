@@ -60,6 +60,10 @@ namespace NORMETO.AutoCap
 			{
 				try
 				{
+					if (m_Radio != null)
+					{
+						m_Radio.Dispose();
+					}
 					m_Radio = new HRD();
 					// Reconnects on any failure, after a one-second pause, until Dispose sets
 					// m_Quit.

@@ -54,8 +54,7 @@ namespace NORMETO.RadioSupport {
     /// Does not connect to server.
     /// </remarks>
     public HRD() {
-      // Holds any single response, since the length prefix read into byte 0 is at most 255 and the
-      // read starts at index 1.
+      // Holds a usual response; ExecuteQuery grows it for a longer one.
       m_InBuffer = new byte[1024];
       // A negative index means the active radio is unknown, so the next Frequency read asks for
       // the radio list before querying.
@@ -172,8 +171,10 @@ namespace NORMETO.RadioSupport {
           var parts = radio.Split(':');
           if (parts.Length != 2)
             return (0);
-          if (!int.TryParse(parts[0], out m_RadioIndex))
+          if (!int.TryParse(parts[0], out m_RadioIndex)) {
+            m_RadioIndex = -1;
             return (0);
+          }
           if (m_RadioIndex < 0)
             return (0);
           // The query template must be rebuilt whenever the cached index changes, or the old index
@@ -221,12 +222,18 @@ namespace NORMETO.RadioSupport {
     private string ExecuteQuery(byte[] queryData) {
       m_Stream.Write(queryData, 0, queryData.Length);
       m_Stream.Flush();
-      // The first reply byte is the length; ReadByte returns -1 at end of stream, which the cast
-      // turns into 255.
-      m_InBuffer[0] = (byte)m_Stream.ReadByte();
-      // Read may return fewer bytes than requested, and the count excludes byte 0, so the loop
-      // bound is one short of the last index written.
-      int inbytes = m_Stream.Read(m_InBuffer, 1, m_InBuffer[0]);
+      // The reply starts with its total length, a 32-bit little-endian count that includes those
+      // four bytes. Read may return part of the reply, so it is called until all of it is in; the
+      // end of the stream leaves what came.
+      int length = 4, inbytes = 0, got;
+      while (inbytes < length && (got = m_Stream.Read(m_InBuffer, inbytes, length - inbytes)) > 0) {
+        inbytes += got;
+        if (inbytes == 4) {
+          length = BitConverter.ToInt32(m_InBuffer, 0);
+          if (length > m_InBuffer.Length)
+            Array.Resize(ref m_InBuffer, length);
+        }
+      }
       var s = "";
       // Text starts at offset 16 and every second byte is taken as a character, keeping only the
       // low byte of each pair.

@@ -30,13 +30,14 @@ namespace NORMETO.AutoCap.Tests {
                 core.Start();
                 peer.Expect("P");
                 // 100 ohm at 0 degrees is SWR 2 on 50 ohm, whatever the meter's own field says.
-                peer.Send(Packet(100m, 100m, 0m, 1.5m));
+                // The chunk that completes a packet may carry the start of the next.
+                var next = Packet(0m, 100m, 0m, 1.5m);
+                peer.Send(Packet(100m, 100m, 0m, 1.5m) + next.Substring(0, 10));
                 Assert.True(Peer.Until(() => core.Data != null));
                 Assert.Equal(100m, core.Data.Power);
                 Assert.Equal(2.0, (double)core.Data.SWR, 6);
 
-                peer.Expect("P");
-                peer.Send(Packet(0m, 100m, 0m, 1.5m));
+                peer.Send(next.Substring(10));
                 Assert.True(Peer.Until(() => core.Data != null && core.Data.SWR == 0.1m));
 
                 core.Config.ReadOnlySWR = true;
@@ -119,6 +120,23 @@ namespace NORMETO.AutoCap.Tests {
                 client.Send(Encoding.ASCII.GetBytes("A=1,broken\r\n"));
                 Assert.True(Peer.Until(() => malformed != null));
                 Assert.Equal("A=1,broken", malformed);
+
+                // Messages sent while others arrive leave those intact.
+                var count = 0;
+                malformed = null;
+                msg["B"] = new string('b', 900);
+                receiver.MessageReceived += (s, e) => { if (e.Message["B"] == msg["B"]) count++; };
+                sender.Open();
+                var reply = new GenericMessage();
+                reply["R"] = new string('r', 900);
+                var echo = new Thread(() => { for (int i = 0; i != 2000; ++i) { receiver.SendMessage(reply); } });
+                echo.Start();
+                for (int i = 0; i != 2000; ++i) {
+                    sender.SendMessage(msg);
+                }
+                echo.Join();
+                Assert.True(Peer.Until(() => count == 2000, 10000), "received " + count);
+                Assert.Null(malformed);
             }
         }
     }

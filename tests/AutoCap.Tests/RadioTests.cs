@@ -80,10 +80,13 @@ namespace NORMETO.AutoCap.Tests {
                             var length = reader.ReadInt32();
                             var query = Encoding.Unicode.GetString(reader.ReadBytes(length - 4), 12, length - 16)
                                 .TrimEnd('\0');
-                            var answer = query == "Get Radios" ? "1:Test radio"
+                            // A long radio list, and every reply in two segments.
+                            var answer = query == "Get Radios" ? "1:Test radio" + new string(' ', 200)
                                 : query == "[1] Get Frequency" ? "14074000" : "Test";
                             var frame = Frame(answer);
-                            stream.Write(frame, 0, frame.Length);
+                            stream.Write(frame, 0, 20);
+                            Thread.Sleep(20);
+                            stream.Write(frame, 20, frame.Length - 20);
                         }
                     }
                 } catch {

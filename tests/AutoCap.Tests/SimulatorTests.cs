@@ -34,8 +34,18 @@ namespace NORMETO.AutoCap.Tests {
                 Assert.True(Peer.Until(() => core.Data != null && core.Data.SWR > 6m));
                 Assert.True(Peer.Until(() => core.Data.SWR < 1.5m, 30000), "SWR " + core.Data.SWR);
                 Assert.True(m_Sim.AntennaFrequency < 14200000m);
-                // Tuning ended moving down, which learning records as the hint's sign.
-                Assert.True(Peer.Until(() => core.FrequencyHint == -1));
+                // The frequency didn't change, so there is nothing to learn.
+                Thread.Sleep(500);
+                Assert.Equal(0, core.FrequencyHint);
+                // The carrier moves down, off the air, and tuning ends moving down: learning
+                // records that a lower frequency takes a negative turn, as a positive hint.
+                m_Sim.CarrierPower = 0m;
+                Assert.True(Peer.Until(() => core.Data.Power == 0m));
+                m_Sim.CarrierFrequency = 14130000m;
+                m_Sim.CarrierPower = 100m;
+                Assert.True(Peer.Until(() => core.Data.SWR > 2m));
+                Assert.True(Peer.Until(() => core.FrequencyHint == 1, 30000), "Hint " + core.FrequencyHint);
+                Assert.True(core.Data.SWR < 1.5m, "SWR " + core.Data.SWR);
             }
         }
 
@@ -48,6 +58,9 @@ namespace NORMETO.AutoCap.Tests {
                 var start = m_Sim.AntennaFrequency;
                 // One second at effort 1 is ten cycles of HzPerCycle.
                 var oneSecond = 1000m / TestHardware.CycleMilliseconds * m_Sim.HzPerCycle;
+                // A step at zero effort moves nothing and must not stall the tuner.
+                core.Step(0m, 10m);
+                Thread.Sleep(500);
 
                 core.Pulse(1m, 1m);
                 Thread.Sleep(2000);
