@@ -32,23 +32,9 @@ namespace NORMETO.AutoCap {
 
     /// <summary>Start the system.</summary>
     public void Start() {
-      // A running algorithm thread holds the old devices, so it ends before they are replaced.
+      // A restart first ends the running algorithm thread and disposes its devices, so ports are
+      // reopened instead of stacked and the new thread caches the new devices.
       Stop();
-      // Tear down any devices left from an earlier Start so a restart reopens ports instead of
-      // stacking handles; dispose failures are ignored so one broken device cannot block
-      // reconfiguration.
-      foreach (var v in new IDisposable[] { m_Motor as IDisposable, m_Sensor as IDisposable, m_Radio as IDisposable }) {
-        if (!object.ReferenceEquals(v, null)) {
-          try {
-            v.Dispose();
-          }
-          catch {
-          }
-        }
-      }
-      m_Motor = null;
-      m_Sensor = null;
-      m_Radio = null;
       try {
           switch (Config.SensorType) {
           case SensorTypes.LP100A:
@@ -160,10 +146,6 @@ namespace NORMETO.AutoCap {
       }
       m_Data = null;
       m_Quit = false;
-      // Stop above has ended any earlier thread, so the new one starts and caches the new devices.
-      if (!object.ReferenceEquals(m_AlgoThread, null)) {
-        return;
-      }
       m_AlgoThread = new Thread(PulseAlgorithmThread) {
         Name = "NORMETO.AutoCap.Core.SimpleAlgorithm",
       };
