@@ -217,7 +217,7 @@ namespace NORMETO.AutoCap {
 
         var Z = decimal.Parse(parts[1], CultureInfo.InvariantCulture);
 
-        var Z0 = decimal.Parse(parts[2], CultureInfo.InvariantCulture);
+        var Phi = decimal.Parse(parts[2], CultureInfo.InvariantCulture);
 
         // Values are still parsed in read-only mode so bad data is rejected either way.
         if (ReadOnlySWR) {
@@ -229,7 +229,7 @@ namespace NORMETO.AutoCap {
         } else {
           sd.Power = power;
           sd.Z = Z;
-          sd.Phi = Z0;
+          sd.Phi = Phi;
         }
 
         var reportedSWR = decimal.Parse(parts[8], CultureInfo.InvariantCulture);
@@ -237,7 +237,7 @@ namespace NORMETO.AutoCap {
         // SWR is recomputed from impedance and phase against a 50-ohm reference instead of
         // trusting the meter's value.
         decimal swr = Convert.ToDecimal(SWR.ComputeSWR(50, Convert.ToDouble(Z),
-          Convert.ToDouble(Z0)));
+          Convert.ToDouble(Phi)));
         var diffSWR = Math.Abs(reportedSWR - swr);
         // When the meter reports 0.1 and the computed value differs by 0.1 or more, the reading
         // counts as no signal and power is zeroed.
