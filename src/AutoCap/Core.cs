@@ -234,7 +234,7 @@ namespace NORMETO.AutoCap {
         try {
           switch (m_State) {
           case SimpleState.Initialize:
-            m_LastActionSWR = IdlePollDelay;
+            m_LastActionSWR = 100;
             m_LastAction = 1;
             m_State = SimpleState.Sampling;
             m_Searching = false;
@@ -315,7 +315,7 @@ namespace NORMETO.AutoCap {
                 m_LastSensorScan = sv;
                 // Below minimum power the SWR is not meaningful, so nothing is tuned and the alarm
                 // count restarts.
-                if (m_Data.Power != null && m_Data.Power < Config.MinPower && m_Data.Power != null) {
+                if (m_Data.Power != null && m_Data.Power < Config.MinPower) {
                   m_AlarmCount = 0;
                   break;
                 }
