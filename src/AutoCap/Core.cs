@@ -425,13 +425,13 @@ namespace NORMETO.AutoCap {
               if (m_AutoPulse.IsStep) {
                 // Settle time is ReadDelay plus the pulse length. For steps, for example 50 steps
                 // at effort 0.5 and MaxStepRate 100 gives 50/(0.5*100) = 1 s, so the reading is
-                // taken ReadDelay+1 s after the start. Ticks are 100 ns, hence 10000000 per
-                // second. A zero rate moves nothing, so only ReadDelay is waited.
-                decimal rate = Math.Abs(m_AutoPulse.Effort) * (decimal)Config.MaxStepRate;
-                m_NextRead = now + (long)(Config.ReadDelay * 10000000) + (rate == 0 ? 0 : (long)(m_AutoPulse.Size / rate * 10000000));
+                // taken ReadDelay+1 s after the start. A zero rate moves nothing, so only ReadDelay
+                // is waited.
+                decimal rate = Math.Abs(m_AutoPulse.Effort) * Config.MaxStepRate;
+                m_NextRead = now + (long)(Config.ReadDelay * TimeSpan.TicksPerSecond) + (rate == 0 ? 0 : (long)(m_AutoPulse.Size / rate * TimeSpan.TicksPerSecond));
               }
               else {
-                m_NextRead = now + (long)(Config.ReadDelay * 10000000) + (long)(m_AutoPulse.Size * 10000000);
+                m_NextRead = now + (long)(Config.ReadDelay * TimeSpan.TicksPerSecond) + (long)(m_AutoPulse.Size * TimeSpan.TicksPerSecond);
               }
               if (m_AutoPulse.IsStep && !object.ReferenceEquals(esm, null)) {
                 esm.Step(m_AutoPulse.Effort, Convert.ToUInt64(Math.Abs(m_AutoPulse.Size)));
@@ -469,8 +469,8 @@ namespace NORMETO.AutoCap {
               }
             }
             else {
-              // ReadDelay is in seconds: *10000/10 gives milliseconds.
-              Thread.Sleep(Convert.ToInt32(Config.ReadDelay * 10000m / 10));
+              // ReadDelay is in seconds.
+              Thread.Sleep(Convert.ToInt32(Config.ReadDelay * 1000));
               m_State = SimpleState.Sampling;
               m_UserPulse = null;
               m_AutoPulse = null;
