@@ -156,7 +156,7 @@ namespace NORMETO.AutoCap
             while (msgEnd >= 0) {
                 // The CRLF is dropped from the message string, so the last value ends without it.
                 string msgString = m_RxBuffer.Substring(0, msgEnd);
-                m_RxBuffer = m_RxBuffer.Substring(msgEnd + 2);
+                m_RxBuffer = m_RxBuffer.Substring(msgEnd + CRLF.Length);
                 try
                 {
                     var msg = new GenericMessage();
