@@ -73,7 +73,7 @@ namespace NORMETO.AutoCap
 					string radio = m_Radio.Radio;
 					while (!m_Quit)
 					{
-						Frequency = (decimal)m_Radio.Frequency;
+						Frequency = m_Radio.Frequency;
 						Thread.Sleep(500);
 					}
 				}
